@@ -318,12 +318,8 @@ namespace UnityEngine
 
     public sealed class ParticleSystem : Component
     {
-        public bool isPlaying { get; private set; }
-
-        public void Play()
-        {
-            isPlaying = true;
-        }
+        /// <summary>A particle system plays from the start, until paused.</summary>
+        public bool isPlaying { get; private set; } = true;
 
         public void Pause()
         {
