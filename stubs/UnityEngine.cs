@@ -87,25 +87,18 @@ namespace UnityEngine
                 .SelectMany(go => go is T self ? new[] { self } : go.components.OfType<T>()).ToArray();
         }
 
-        public static T Instantiate<T>(T original) where T : Object
+        public static GameObject Instantiate(GameObject original)
         {
-            return (T)CloneObject(original, null, null);
+            return Clone(original, null, null);
         }
 
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
-            return (GameObject)CloneObject(original, position, rotation);
+            return Clone(original, position, rotation);
         }
 
-        private static Object CloneObject(Object original, Vector3? position, Quaternion? rotation)
+        private static GameObject Clone(GameObject source, Vector3? position, Quaternion? rotation)
         {
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-            if (source == null)
-            {
-                Object copy = (Object)original.MemberwiseClone();
-                copy.name = original.name + "(Clone)";
-                return copy;
-            }
             var map = new Dictionary<Object, Object>();
             GameObject root = CopyTree(source, null, map);
             root.name = source.name + "(Clone)";
@@ -126,7 +119,7 @@ namespace UnityEngine
                 }
             }
             if (root.activeInHierarchy) root.AwakeTree();
-            return original is Component oc ? map[oc] : root;
+            return root;
         }
 
         private static GameObject CopyTree(GameObject source, Transform parent, Dictionary<Object, Object> map)
@@ -236,13 +229,7 @@ namespace UnityEngine
 
     public class Component : Object
     {
-        internal GameObject gameObjectValue;
-
-        public GameObject gameObject
-        {
-            get { return gameObjectValue; }
-            internal set { gameObjectValue = value; }
-        }
+        public GameObject gameObject { get; internal set; }
 
         public Transform transform => gameObject.transform;
 
