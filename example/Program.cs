@@ -60,14 +60,14 @@ namespace SolbeVanExample
             NewStage();
         }
 
-        /// <summary>Groups argument words into actions: "hh44 weak", "scope heavy" and "wait N" take two.</summary>
+        /// <summary>Groups argument words into actions: "hh44 weak", "scope heavy", "wait N" and "item NAME" take two.</summary>
         public static IEnumerable<string> Actions(string[] words)
         {
             for (int i = 0; i < words.Length; i++)
             {
                 string next = i + 1 < words.Length ? words[i + 1] : null;
                 bool pair = (words[i] == "hh44" && next == "weak") || (words[i] == "scope" && next == "heavy")
-                    || (words[i] == "wait" && next != null);
+                    || ((words[i] == "wait" || words[i] == "item") && next != null);
                 yield return pair ? words[i] + " " + words[++i] : words[i];
             }
         }
@@ -110,6 +110,15 @@ namespace SolbeVanExample
                     {
                         EngineLoop.Run(seconds);
                         return;
+                    }
+                    if (words.Length == 2 && words[0] == "item")
+                    {
+                        if (Player == null || !Player.GetComponent<Inventory>().GiveItem(words[1]))
+                        {
+                            Console.WriteLine(Player == null ? "no player (skipped)" : "unknown item: " + words[1] + " (skipped)");
+                            return;
+                        }
+                        break;
                     }
                     Console.WriteLine("unknown action: " + action + " (skipped)");
                     return;

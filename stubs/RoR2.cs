@@ -177,7 +177,6 @@ namespace RoR2
     public class ModelLocator : MonoBehaviour { }
     public class CharacterDeathBehavior : MonoBehaviour { }
     public class DeathRewards : MonoBehaviour { }
-    public class Inventory : MonoBehaviour { }
     public class EquipmentSlot : MonoBehaviour { }
     public class MinionOwnership : MonoBehaviour { }
     public class InputBankTest : MonoBehaviour { }
@@ -185,6 +184,28 @@ namespace RoR2
     public class SfxLocator : MonoBehaviour { }
     public class ChildLocator : MonoBehaviour { }
     public class BuffWard : MonoBehaviour { public float radius; public float expireDuration; }
+
+    /// <summary>The body's items: a count for each of the stand-in's three kinds, cooldown, stock and attackspeed.</summary>
+    public class Inventory : MonoBehaviour
+    {
+        public int cooldownCount { get; private set; }
+        public int stockCount { get; private set; }
+        public int attackSpeedCount { get; private set; }
+
+        /// <summary>Gives one item of the named kind and marks the body's stats dirty; false for a name that is no kind.</summary>
+        public bool GiveItem(string name)
+        {
+            switch (name)
+            {
+                case "cooldown": cooldownCount++; break;
+                case "stock": stockCount++; break;
+                case "attackspeed": attackSpeedCount++; break;
+                default: return false;
+            }
+            GetComponent<CharacterBody>().MarkAllStatsDirty();
+            return true;
+        }
+    }
 
     public class CharacterBody : MonoBehaviour
     {
@@ -270,11 +291,20 @@ namespace RoR2
         {
             _statsDirty = false;
             moveSpeed = baseMoveSpeed;
-            attackSpeed = baseAttackSpeed;
+            var inventory = GetComponent<Inventory>();
+            attackSpeed = baseAttackSpeed * (1f + 0.5f * (inventory == null ? 0 : inventory.attackSpeedCount));
             acceleration = baseAcceleration;
             jumpPower = baseJumpPower;
             damage = baseDamage;
             crit = baseCrit;
+            // The items reach the skills: a cooldown scale on every skill, bonus stock on the utility.
+            foreach (GenericSkill skill in GetComponents<GenericSkill>())
+            {
+                skill.cooldownScale = (float)Math.Pow(0.75, inventory == null ? 0 : inventory.cooldownCount);
+                if (skill == skillLocator.utility) skill.bonusStockFromBody = inventory == null ? 0 : inventory.stockCount;
+                // A skill that has not woken yet computes its values when it wakes.
+                if (skill.skillDef != null) skill.RecalculateValues();
+            }
         }
 
         public string GetDisplayName()
@@ -546,6 +576,7 @@ namespace RoR2
                 esm.customName = machine;
                 esm.initialStateType = esm.mainStateType = new SerializableEntityStateType(machine == "Body" ? typeof(GenericCharacterMain) : typeof(Idle));
             }
+            RailgunnerBody.AddComponent<Inventory>();
             var locator = RailgunnerBody.GetComponent<SkillLocator>();
             locator.primary = Skill(RailgunnerBody, "RAILGUNNER_PRIMARY_NAME", typeof(FirePistol), "Weapon", 0f);
             locator.secondary = Skill(RailgunnerBody, "RAILGUNNER_SECONDARY_ALT_NAME", typeof(WindUpScopeLight), "Scope", 0f);
