@@ -298,9 +298,10 @@ namespace RoR2
             damage = baseDamage;
             crit = baseCrit;
             // The items reach the skills: a cooldown scale on every skill, bonus stock on the utility.
+            float cooldownScale = (float)Math.Pow(0.75, inventory == null ? 0 : inventory.cooldownCount);
             foreach (GenericSkill skill in GetComponents<GenericSkill>())
             {
-                skill.cooldownScale = (float)Math.Pow(0.75, inventory == null ? 0 : inventory.cooldownCount);
+                skill.cooldownScale = cooldownScale;
                 if (skill == skillLocator.utility) skill.bonusStockFromBody = inventory == null ? 0 : inventory.stockCount;
                 // A skill that has not woken yet computes its values when it wakes.
                 if (skill.skillDef != null) skill.RecalculateValues();
