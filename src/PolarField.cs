@@ -487,6 +487,10 @@ namespace SolbeVan
                 if (!string.Equals(fireProjectileInfo.projectilePrefab.name, ThrownPrefabName,
                         StringComparison.OrdinalIgnoreCase)) return true;
 
+                // Only the server can start the time stop (see Trigger), so elsewhere the device is
+                // thrown as in the original game instead of vanishing with nothing in its place.
+                if (!NetworkServer.active) return true;
+
                 var caster = OwnerBody(fireProjectileInfo.owner);
                 // Trigger runs before returning false, so the time stop happens even though the
                 // projectile never exists.

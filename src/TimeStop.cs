@@ -96,6 +96,7 @@ namespace SolbeVan
             public List<MonoBehaviour> disabled = new List<MonoBehaviour>();
             public List<Animator> animators = new List<Animator>();
             public List<float> animatorSpeeds = new List<float>();
+            public List<ParticleSystem> particles = new List<ParticleSystem>();
         }
 
         public static void Init(ManualLogSource logger)
@@ -1222,8 +1223,9 @@ namespace SolbeVan
                     continue;
                 }
 
-                // Paused particles are not recorded and are not resumed by Unfreeze.
+                // Only particles that were playing are recorded, so Unfreeze resumes just these.
                 particle.Pause();
+                target.particles.Add(particle);
             }
 
             // 2) 刚体：飞行中的子弹、碎片靠它动，冻住刚体就不会继续撞击
@@ -1267,6 +1269,15 @@ namespace SolbeVan
                 if (animator != null)
                 {
                     animator.speed = target.animatorSpeeds[i];
+                }
+            }
+
+            for (int i = 0; i < target.particles.Count; i++)
+            {
+                ParticleSystem particle = target.particles[i];
+                if (particle != null)
+                {
+                    particle.Play();
                 }
             }
 

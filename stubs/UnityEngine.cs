@@ -312,6 +312,11 @@ namespace UnityEngine
         {
             isPlaying = false;
         }
+
+        public void Play()
+        {
+            isPlaying = true;
+        }
     }
 
     public sealed class Rigidbody : Component
@@ -359,6 +364,7 @@ namespace UnityEngine
         public const float FrameSeconds = 1f / 60f;
         private static double _gameTime;
         private static double _fixedTime;
+        private static float _lastStep;
         private static readonly Dictionary<(Type, string), MethodInfo> _messages = new Dictionary<(Type, string), MethodInfo>();
 
         public static void Run(float realSeconds)
@@ -369,6 +375,9 @@ namespace UnityEngine
 
         private static void Frame()
         {
+            // A step made shorter between frames (time slowed down by a player's action) also starts counting from now.
+            if (Time.fixedDeltaTime < _lastStep) _fixedTime = _gameTime;
+            _lastStep = Time.fixedDeltaTime;
             Time.unscaledTime += FrameSeconds;
             _gameTime += FrameSeconds * Time.timeScale;
             while (Time.fixedDeltaTime > 0f && _fixedTime + Time.fixedDeltaTime <= _gameTime)
@@ -527,8 +536,8 @@ namespace UnityEngine.Networking
 {
     public static class NetworkServer
     {
-        /// <summary>This stand-in always runs as the host, so the server is active.</summary>
-        public static bool active => true;
+        /// <summary>This stand-in runs as the host, so the server is active; a test may set it false to play a client.</summary>
+        public static bool active { get; set; } = true;
 
         public static void Destroy(GameObject obj)
         {

@@ -4,6 +4,7 @@ using RoR2;
 using RoR2.CharacterAI;
 using RoR2.Projectile;
 using UnityEngine;
+using UnityEngine.Networking;
 using UnityEngine.Rendering.PostProcessing;
 using Xunit;
 
@@ -67,12 +68,30 @@ namespace SolbeVan.Tests
         }
 
         [Fact]
+        public void Client_ACastNotOnTheHostThrowsTheGamesOwnDevice_ForOnlyTheHostStopsTime()
+        {
+            Game.Fresh();
+            NetworkServer.active = false;
+            try
+            {
+                Game.Do("utility");
+            }
+            finally
+            {
+                NetworkServer.active = true;
+            }
+            Assert.Contains(Object.FindObjectsOfType<ProjectileController>(), p => p.name.StartsWith("RailgunnerMineAlt"));
+            Assert.Equal(1f, Time.timeScale);
+        }
+
+        [Fact]
         public void Freeze_EnemiesAndTheirProjectilesStand_TheCastersOwnDoNot_ThenAllIsBack()
         {
             using (Game.Set("PolarField", "TimeStopMode", "Freeze"))
             {
                 Game.Fresh();
                 CharacterBody enemy = Game.Enemy;
+                ParticleSystem effect = enemy.gameObject.AddComponent<ParticleSystem>();
                 GameObject theirs = Fire(enemy);
                 GameObject own = Fire(Game.Player);
                 Game.Do("utility", "wait 0.1");
@@ -81,6 +100,7 @@ namespace SolbeVan.Tests
                 Game.Do("wait 1");
                 Assert.Equal(1f, Time.timeScale);
                 Assert.True(Frozen(enemy));
+                Assert.False(effect.isPlaying);
                 Assert.False(theirs.GetComponent<ProjectileSimple>().enabled);
                 Assert.Equal(held.z, theirs.transform.position.z);
                 Assert.True(own.transform.position.z > moving.z + 10f);
@@ -90,6 +110,7 @@ namespace SolbeVan.Tests
                 Assert.Equal(1f, enemy.GetComponent<Animator>().speed);
                 Assert.False(enemy.GetComponent<Rigidbody>().isKinematic);
                 Assert.True(theirs.GetComponent<ProjectileSimple>().enabled);
+                Assert.True(effect.isPlaying);
             }
         }
 
