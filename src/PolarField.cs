@@ -322,7 +322,7 @@ namespace SolbeVan
 
         #endregion
 
-        #region #冷却结算（GenericSkill.CalculateFinalRechargeInterval）
+        #region 冷却结算（GenericSkill.CalculateFinalRechargeInterval）
 
         public static void CalculateFinalRechargeIntervalPostfix(GenericSkill __instance, ref float __result)
         {
@@ -394,7 +394,7 @@ namespace SolbeVan
 
         #endregion
 
-        #region #充能层数（GenericSkill.RecalculateMaxStock）
+        #region 充能层数（GenericSkill.RecalculateMaxStock）
 
         public static void RecalculateMaxStockPostfix(GenericSkill __instance)
         {
@@ -469,7 +469,7 @@ namespace SolbeVan
 
         #endregion
 
-        #region #1 拦截投掷（ProjectileManager.FireProjectile）
+        #region 拦截投掷（ProjectileManager.FireProjectile）
 
         /// <summary>
         ///  拦下「极性力场装置」投出的装置，改成按下技能就让时间停下来。
@@ -509,7 +509,7 @@ namespace SolbeVan
 
         #endregion
 
-        #region #5 压缩技能状态时长（BaseFireMine.OnEnter 的时长）
+        #region 压缩技能状态时长（BaseFireMine.OnEnter 的时长）
 
         /// <summary>
         ///  技能状态的时长按游戏内时间计算，时间放慢后它会被拖得很久，角色就卡那么久。
@@ -564,7 +564,7 @@ namespace SolbeVan
 
         #endregion
 
-        #region #1 触发
+        #region 触发
 
         private static void Trigger(CharacterBody caster)
         {
@@ -617,7 +617,7 @@ namespace SolbeVan
 
         #endregion
 
-        #region #2 周期刷新
+        #region 周期刷新
 
         public static void Tick()
         {
@@ -640,7 +640,7 @@ namespace SolbeVan
 
         #endregion
 
-        #region #冷却式封禁（虚假子嗣 BOSS 的机制）
+        #region 冷却式封禁（虚假子嗣 BOSS 的机制）
 
         /// <summary>
         ///  游戏自带的冷却封禁（GenericSkill.SetBlockedCooldownSkillState）：
@@ -751,7 +751,7 @@ namespace SolbeVan
 
         #endregion
 
-        #region #冷却与状态机（改 SkillDef）
+        #region 冷却与状态机（改 SkillDef）
 
         public static void TryPatchCooldown()
         {
@@ -831,7 +831,7 @@ namespace SolbeVan
 
         #endregion
 
-        #region #1 补齐：把「极性力场」放到可随时施放的状态机上
+        #region 把「极性力场」放到可随时施放的状态机上
 
         /// <summary>
         ///  让「极性力场装置」可以在使用别的技能时照常施放：把技能挪到 UtilityStateMachine
