@@ -130,8 +130,8 @@ namespace SolbeVan
                 // Both fields are written, because the original OnEnter already derived duration
                 // from the old baseDuration. Example: 0.65 / 1.3 speed gives 0.5 s.
                 _baseDurationField.SetValue(__instance, customInterval);
-                float final_ = customInterval / attackSpeed;
-                _durationField.SetValue(__instance, final_);
+                float finalInterval = customInterval / attackSpeed;
+                _durationField.SetValue(__instance, finalInterval);
 
                 if (!_firstShotLogged)
                 {
@@ -140,13 +140,13 @@ namespace SolbeVan
                         "HH44 射速已生效：基础间隔 " + previousBase.ToString("0.###") + "s → "
                         + customInterval.ToString("0.###") + "s（原版 " + VanillaBaseInterval.ToString("0.###")
                         + "s）；当前攻速 " + attackSpeed.ToString("0.##") + " → 实际间隔 "
-                        + final_.ToString("0.###") + "s。");
+                        + finalInterval.ToString("0.###") + "s。");
                 }
                 else
                 {
                     LogThrottled(
                         "HH44 开火：攻速 " + attackSpeed.ToString("0.##") + " → 间隔 "
-                        + final_.ToString("0.###") + "s");
+                        + finalInterval.ToString("0.###") + "s");
                 }
             }
             catch (Exception e)

@@ -230,7 +230,7 @@ namespace SolbeVan
 
             // TimeStop asks this filter which skill's cooldown to freeze. It goes through
             // IsPolarFieldSkill, so it honours the two config switches above.
-            TimeStop.FreezeCooldownFilter = guard => IsPolarFieldSkill(guard);
+            TimeStop.FreezeCooldownFilter = IsPolarFieldSkill;
 
             _refreshInterval = cfg.Bind("PolarField", "RefreshInterval", 0.25f,
                 "时间停止期间，每隔多少秒补扫一次新出现的对象（秒）。\n0.25 = 每 0.25 秒扫一遍；填 0 或负数 = 只在开始那一刻冻结一遍。");

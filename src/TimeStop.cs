@@ -629,8 +629,8 @@ namespace SolbeVan
                 }
 
                 _nextDiagnose = UnityEngine.Time.unscaledTime + DiagnoseInterval;
-                string stock = sk == null ? "?" : sk.cooldownRemaining.ToString("0.##") + "s";
-                Log(LogLevel.Info, "[诊断] 剩 " + (_until - UnityEngine.Time.unscaledTime).ToString("0.##") + "s | 移速 " + _caster.moveSpeed.ToString("0.#") + "（补偿目标 " + _compensatedMoveSpeed.ToString("0.#") + "） | timeScale " + UnityEngine.Time.timeScale.ToString("0.####") + " | 状态 " + stateName + " | 冷却剩余 " + stock);
+                string cooldown = sk == null ? "?" : sk.cooldownRemaining.ToString("0.##") + "s";
+                Log(LogLevel.Info, "[诊断] 剩 " + (_until - UnityEngine.Time.unscaledTime).ToString("0.##") + "s | 移速 " + _caster.moveSpeed.ToString("0.#") + "（补偿目标 " + _compensatedMoveSpeed.ToString("0.#") + "） | timeScale " + UnityEngine.Time.timeScale.ToString("0.####") + " | 状态 " + stateName + " | 冷却剩余 " + cooldown);
             }
             catch (Exception e)
             {
