@@ -244,10 +244,9 @@ namespace SolbeVan
 
         private static void Log(LogLevel level, string message)
         {
-            ManualLogSource l = _log;
-            if (l != null)
+            if (_log != null)
             {
-                l.Log(level, message);
+                _log.Log(level, message);
             }
         }
     }

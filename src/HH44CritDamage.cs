@@ -161,13 +161,11 @@ namespace SolbeVan
                 if (__instance == null) return;
                 // The type is resolved lazily and cached; while it is null, every call retries the
                 // lookup but warns only once.
-                Type fslType = _fireSnipeLightType;
-                if (fslType == null)
+                if (_fireSnipeLightType == null)
                 {
-                    fslType = AccessTools.TypeByName(FireSnipeLightTypeName);
-                    _fireSnipeLightType = fslType;
+                    _fireSnipeLightType = AccessTools.TypeByName(FireSnipeLightTypeName);
                 }
-                if (fslType == null)
+                if (_fireSnipeLightType == null)
                 {
                     if (!_typeFailedLogged)
                     {
@@ -179,7 +177,7 @@ namespace SolbeVan
                 }
                 // An exact type match, so subclasses of FireSnipeLight and other bullet states are
                 // ignored.
-                if (__instance.GetType() != fslType) return;
+                if (__instance.GetType() != _fireSnipeLightType) return;
 
                 GameObject owner = GetOwnerGameObject(__instance);
                 if (owner == null) return;
@@ -289,11 +287,10 @@ namespace SolbeVan
         {
             try
             {
-                Type fslType = _fireSnipeLightType;
                 // If the type was never resolved, no prefix could have set the flag, so there is
                 // nothing to clear.
-                if (fslType == null || __instance == null) return;
-                if (__instance.GetType() == fslType)
+                if (_fireSnipeLightType == null || __instance == null) return;
+                if (__instance.GetType() == _fireSnipeLightType)
                 {
                     _firing = false;
                 }

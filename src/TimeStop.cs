@@ -1004,8 +1004,7 @@ namespace SolbeVan
                 return;
             }
 
-            CharacterBody body = _caster;
-            CharacterMotor motor = body == null ? null : body.characterMotor;
+            CharacterMotor motor = _caster == null ? null : _caster.characterMotor;
             if (motor != null)
             {
                 motor.gravityScale = _baseGravityScale;   // 接回施法者真正的重力倍率
