@@ -128,7 +128,7 @@ namespace SolbeVan
             _timeStopDuration = cfg.Bind("PolarField", "TimeStopDuration", DefaultTimeStopDuration,
                 "按下技能后时间停止的持续时间（秒）。默认 5 秒。\n停止期间：敌人、队友、敌方射弹全部静止（不动、不攻击、不引爆），你可以自由行动与开火。");
 
-            _timeStopMode = cfg.Bind("PolarField", "TimeStopMode", "Scale",
+            _timeStopMode = cfg.Bind("PolarField", "TimeStopMode", TimeStop.ModeScale,
                 "让世界停下来的做法：\n" +
                 "Scale  = 全局时间缩放（推荐）。改 Time.timeScale，移动 / AI / 射弹 / 粒子 / buff 倒计时 / \n        DoT / 关卡计时一起变慢，与 debugtoolkit 的 time_scale 0.01 观感一致；你自己会被补偿回正常速度。\n" +
                 "Freeze = 逐对象冻结。把敌人身上的组件全关掉，你自己天然正常，但 CharacterBody 的计时、\n        粒子、DoT、关卡计时不在冻结范围内（这就是和 time_scale 有差别的地方）。\n" +
@@ -246,11 +246,11 @@ namespace SolbeVan
             if (_enabled == null || !_enabled.Value) return " [极性力场:原版未改动]";
             var dur = _timeStopDuration == null ? DefaultTimeStopDuration : _timeStopDuration.Value;
             var cd = _cooldown == null ? 12f : _cooldown.Value;
-            var mode = _timeStopMode == null ? "Scale" : _timeStopMode.Value;
+            var mode = _timeStopMode == null ? TimeStop.ModeScale : _timeStopMode.Value;
             var ts = _timeScale == null ? 0.01f : _timeScale.Value;
             // Only Freeze is reported as per-object freezing. Scale, Both and unknown modes all
             // show the time-scale factor.
-            var how = string.Equals(mode, "Freeze", StringComparison.OrdinalIgnoreCase)
+            var how = string.Equals(mode, TimeStop.ModeFreeze, StringComparison.OrdinalIgnoreCase)
                 ? "逐对象冻结"
                 : "时间缩放" + ts.ToString("0.####") + "倍";
             var cut = _ignoreCooldownReduction == null || _ignoreCooldownReduction.Value;
@@ -574,7 +574,7 @@ namespace SolbeVan
 
             // Negative durations are clamped to 0.
             var seconds = _timeStopDuration == null ? DefaultTimeStopDuration : Mathf.Max(0f, _timeStopDuration.Value);
-            var mode = _timeStopMode == null ? "Scale" : _timeStopMode.Value;
+            var mode = _timeStopMode == null ? TimeStop.ModeScale : _timeStopMode.Value;
             var scale = _timeScale == null ? 0.01f : _timeScale.Value;
             var compensateJump = _compensateJump != null && _compensateJump.Value;
 

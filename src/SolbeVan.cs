@@ -132,13 +132,12 @@ namespace SolbeVan
         }
     }
 
-    [BepInPlugin("com.obbenor.solbevan", "SolbeVan", "1.28.4")]
+    [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
     [BepInDependency("com.bepis.r2api", BepInDependency.DependencyFlags.HardDependency)]
     public class SolbeVanPlugin : BaseUnityPlugin
     {
         /// <summary>
-        /// Must stay equal to the GUID and version in the BepInPlugin attribute; the GUID also
-        /// names this Harmony instance.
+        /// The BepInPlugin attribute reads these; the GUID also names this Harmony instance.
         /// </summary>
         public const string PluginGUID = "com.obbenor.solbevan";
         public const string PluginName = "SolbeVan";
