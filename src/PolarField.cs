@@ -253,9 +253,9 @@ namespace SolbeVan
             var how = string.Equals(mode, TimeStop.ModeFreeze, StringComparison.OrdinalIgnoreCase)
                 ? "逐对象冻结"
                 : "时间缩放" + ts.ToString("0.####") + "倍";
-            var cut = _ignoreCooldownReduction == null || _ignoreCooldownReduction.Value;
+            var ignoreReduction = _ignoreCooldownReduction == null || _ignoreCooldownReduction.Value;
             return " [极性力场:释放即生效/时间停止" + dur.ToString("0.##") + "秒/" + how +
-                "/自身不受影响/冷却" + cd.ToString("0.##") + "秒" + (cut ? "(不受冷却缩减影响)" : "") + "]";
+                "/自身不受影响/冷却" + cd.ToString("0.##") + "秒" + (ignoreReduction ? "(不受冷却缩减影响)" : "") + "]";
         }
 
         #endregion
@@ -720,11 +720,11 @@ namespace SolbeVan
         {
             if (skill == null) return false;
             // 两个机制共用这张过滤：开了哪个才查哪个（异端跨越走的是 beginSkillCooldownOnSkillEnd）
-            var cooldown = _cooldownOnSkillEnd != null && _cooldownOnSkillEnd.Value;
+            var onSkillEnd = _cooldownOnSkillEnd != null && _cooldownOnSkillEnd.Value;
             var block = _blockOwnCooldown != null && _blockOwnCooldown.Value;
             // With neither mechanism enabled, the filter matches nothing, so TimeStop's cooldown
             // freeze never targets this skill.
-            if (!cooldown && !block) return false;
+            if (!onSkillEnd && !block) return false;
             try
             {
                 var skillDef = SkillDefOf(skill);
